@@ -267,9 +267,6 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
 
         public void Initialize(PrinterExtensionEventArgs eventArgs)
         {
-            // Binding to the window itself lets XAML bindings resolve PrintSchemaHelperSource,
-            // BidiHelperSource and the other public properties declared here.
-            DataContext = this;
             printerExtensionEventArgs = eventArgs;
 
             PrinterQueue = eventArgs.Queue;
@@ -480,6 +477,10 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                 // The print button takes a relative path string rather than a bitmap.
                 PrintButton.IconImageUri = "Images\\" + Image2Names[modelno - 1];
             }
+            // Binding to the window itself lets XAML bindings resolve PrintSchemaHelperSource,
+            // BidiHelperSource and the other public properties declared here. It is set last, once
+            // the ticket, queue and values that the bindings read are in place.
+            DataContext = this;
         }
 
         private void TextBox1_SelectionChanged(object sender, RoutedEventArgs e)
@@ -822,6 +823,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             PrinterPane.Visibility = Visibility.Visible;
             MediaPane.Visibility = Visibility.Collapsed;
             AdvancedPane.Visibility = Visibility.Collapsed;
+            Advanced2Pane.Visibility = Visibility.Collapsed;
 
             Image image1 = new Image();
             var uriSource2 = new Uri("Images\\" + ImageNames[modelno - 1], UriKind.Relative);
