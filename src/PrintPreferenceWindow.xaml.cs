@@ -610,19 +610,18 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             }
 
             /// <summary>
-            /// The fields are placed at fixed byte offsets: Flags at 0, the name pointer at 4, the
-            /// size at 8 and the imageable rectangle at 16.
+            /// The fields follow in order with natural alignment: Flags, the name pointer, the
+            /// size and the imageable rectangle, so the pointer takes its own width in 32-bit and
+            /// 64-bit processes.
             /// </summary>
-            [StructLayout(LayoutKind.Explicit, CharSet = CharSet.Unicode)]
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
             public struct FormInfo1
             {
-                [FieldOffset(0), MarshalAs(UnmanagedType.U4)]
+                [MarshalAs(UnmanagedType.U4)]
                 public uint Flags;
-                [FieldOffset(4), MarshalAs(UnmanagedType.LPWStr)]
+                [MarshalAs(UnmanagedType.LPWStr)]
                 public string pName;
-                [FieldOffset(8)]
                 public structSize Size;
-                [FieldOffset(16)]
                 public structRect ImageableArea;
             }
 
@@ -663,8 +662,8 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
 
             // SetForm()
             // the Windows API function for adding/updating a form.
-            [DllImport("winspool.Drv", EntryPoint = "SetFormA", SetLastError = true,
-                CharSet = CharSet.Ansi, ExactSpelling = true,
+            [DllImport("winspool.Drv", EntryPoint = "SetFormW", SetLastError = true,
+                CharSet = CharSet.Unicode, ExactSpelling = true,
                 CallingConvention = CallingConvention.StdCall)]
             internal static extern bool SetForm(IntPtr phPrinter, string paperName, [MarshalAs(UnmanagedType.I4)]int level, ref FormInfo1 form);
             // net 'get form'
@@ -795,9 +794,9 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                 // StringToCoTaskMemAnsi allocates memory that must be freed with FreeCoTaskMem,
                 // which happens after the send.
                 pBytes = Marshal.StringToCoTaskMemAnsi(szString);
-                SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+                bool bSuccess = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
                 Marshal.FreeCoTaskMem(pBytes);
-                return true;
+                return bSuccess;
             }
             /// <summary>
             /// Sequential ANSI layout for StartDocPrinter level 1; leaving pOutputFile null sends
@@ -1112,9 +1111,9 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                         if (RawPrinterHelper.AddForm(hPrinter, 1, ref form) == false)
                         {
                             StringBuilder sb = new StringBuilder();
-                            // The error text with the Win32 code is built but is not displayed or
-                            // logged.
+                            // The error text with the Win32 code is shown to the user.
                             sb.AppendFormat("Failed to add the custom paper size {0}", Marshal.GetLastWin32Error());
+                            MessageBox.Show(this, sb.ToString());
                         }
                         else
                         {
@@ -1386,6 +1385,8 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
         /// <param name="e">Contains the results of a call to IPrintSchemaAsyncOperation.</param>
         private void PrintTicketValidateCompleted(object sender, PrintSchemaAsyncOperationEventArgs e)
         {
+            // Detached here because OK attaches it again on each click.
+            this.ValidationModalDialog.Completed -= PrintTicketValidateCompleted;
             // Only a status of exactly 0x40001 goes straight to commit; every other status,
             // including 0, goes to conflict handling. Both paths run on the UI thread through
             // Dispatcher.Invoke because they use the window.
@@ -1426,9 +1427,10 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             }
             else
             {
-                // h is invoked directly; the window remains open and OK stays disabled from the
-                // earlier click.
+                // h is invoked directly; the window remains open and OK is enabled again so the
+                // changed settings can be applied.
                 this.h(this, new PropertyChangedEventArgs("PrintSchemaHelperSource"));
+                OkButton.IsEnabled = true;
             }
         }
 
