@@ -1163,7 +1163,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                         // Verify only raises the change for PrintSchemaHelperSource, so bindings
                         // rebuild helpers from the edited ticket; nothing is validated, committed
                         // or closed.
-                        h(this, new PropertyChangedEventArgs("PrintSchemaHelperSource"));
+                        propertyChanged(this, new PropertyChangedEventArgs("PrintSchemaHelperSource"));
                     }
                     else
                     {
@@ -1273,44 +1273,45 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
         }
 
         /// <summary>
-        /// Custom accessors update the backing delegate h without a lock, so subscribers can be
-        /// added or removed from any thread.
+        /// Custom accessors update the backing delegate propertyChanged without a lock, so
+        /// subscribers can be added or removed from any thread.
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged
         {
             add
             {
                 PropertyChangedEventHandler handlerPrevious;
-                PropertyChangedEventHandler handler = h;
-                // The loop combines the handler with a snapshot of h and stores the result only if
-                // h still equals that snapshot; if another thread changed h in the meantime,
-                // CompareExchange returns the newer value and the loop tries again.
+                PropertyChangedEventHandler handler = propertyChanged;
+                // The loop combines the handler with a snapshot of propertyChanged and stores the
+                // result only if propertyChanged still equals that snapshot; if another thread
+                // changed propertyChanged in the meantime, CompareExchange returns the newer value
+                // and the loop tries again.
                 do
                 {
                     handlerPrevious = handler;
                     PropertyChangedEventHandler handlerNew = (PropertyChangedEventHandler)Delegate.Combine(handlerPrevious, value);
-                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref h, handlerNew, handlerPrevious);
+                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref propertyChanged, handlerNew, handlerPrevious);
                 } while (handler != handlerPrevious);
             }
             remove
             {
                 PropertyChangedEventHandler handlerPrevious;
-                PropertyChangedEventHandler handler = h;
+                PropertyChangedEventHandler handler = propertyChanged;
                 // Same compare-and-retry loop as add, using Delegate.Remove so that a concurrent
                 // change is not lost.
                 do
                 {
                     handlerPrevious = handler;
                     PropertyChangedEventHandler handlerNew = (PropertyChangedEventHandler)Delegate.Remove(handlerPrevious, value);
-                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref h, handlerNew, handlerPrevious);
+                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref propertyChanged, handlerNew, handlerPrevious);
                 } while (handler != handlerPrevious);
             }
         }
 
         /// <summary>
-        /// Backing delegate for PropertyChanged; the class raises it directly by invoking h.
+        /// Backing delegate for PropertyChanged; the class raises it directly by invoking propertyChanged.
         /// </summary>
-        PropertyChangedEventHandler h;
+        PropertyChangedEventHandler propertyChanged;
 
         /// <summary>
         /// Handle the BIDI response received event.
@@ -1334,9 +1335,9 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             // BidiHelperSource, and it is raised only when someone has subscribed.
             this.BidiHelperSource = new BidiHelper(e.Response);
             
-            if (h != null)
+            if (propertyChanged != null)
             {
-                this.h(this, new PropertyChangedEventArgs("BidiHelperSource"));
+                this.propertyChanged(this, new PropertyChangedEventArgs("BidiHelperSource"));
             }
 
             this.InkStatusTitle = "Ink status (Live data)";
@@ -1358,9 +1359,9 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
 
             this.BidiHelperSource = new BidiHelper(data);
 
-            if (h != null)
+            if (propertyChanged != null)
             {
-                this.h(this, new PropertyChangedEventArgs("BidiHelperSource"));
+                this.propertyChanged(this, new PropertyChangedEventArgs("BidiHelperSource"));
             }
 
             this.InkStatusTitle = "Ink status (Mocked data)";
@@ -1427,9 +1428,9 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             }
             else
             {
-                // h is invoked directly; the window remains open and OK is enabled again so the
-                // changed settings can be applied.
-                this.h(this, new PropertyChangedEventArgs("PrintSchemaHelperSource"));
+                // propertyChanged is invoked directly; the window remains open and OK is enabled
+                // again so the changed settings can be applied.
+                this.propertyChanged(this, new PropertyChangedEventArgs("PrintSchemaHelperSource"));
                 OkButton.IsEnabled = true;
             }
         }
