@@ -295,13 +295,13 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                     // number makes Convert.ToInt32 throw FormatException.
                     IPrintSchemaOption option = capable.GetSelectedOptionInPrintTicket(modelfeature);
                     if (option != null)
-                        modelno = Convert.ToInt32(option.DisplayName.ToString());
+                        modelno = Convert.ToInt32(option.DisplayName);
                 }
 
                 // read ticket
                 using (Stream readStream = displayedPrintTicket.GetReadStream())
                 {
-                    XElement tree = XElement.Load(readStream);
+                    XElement.Load(readStream);
                 }
             }
 
@@ -319,12 +319,12 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                 float w = capable.PageImageableSize.ImageableSizeWidthInMicrons / 2.54f;
                 long nw = (long)(w + 50);
                 long w100 = nw / 100;
-                nLabelWidth = (int)w100 / 1;
+                nLabelWidth = (int)w100;
                 // Same rounding for the height, so nLabelLength is also in hundredths of an inch.
                 float l = capable.PageImageableSize.ImageableSizeHeightInMicrons / 2.54f;
                 long nl = (long)(l + 50);
                 long l100 = nl / 100;
-                nLabelLength = (int)l100 / 1;
+                nLabelLength = (int)l100;
             }
             // Models below 7 get six named resolution entries; models 7 and up get five DPI-pair
             // entries, so combo indexes mean different things for the two groups.
@@ -710,7 +710,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                 // dwWritten receives the byte count the spooler accepted; dwError keeps the last
                 // Win32 error when the send fails.
                 Int32 dwError = 0, dwWritten = 0;
-                IntPtr hPrinter = new IntPtr(0);
+                IntPtr hPrinter = IntPtr.Zero;
                 DOCINFOA di = new DOCINFOA();
                 bool bSuccess = false; // Assume failure unless you specifically succeed.
                 // The document name appears in the print queue while the job is spooled.
@@ -718,7 +718,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                 // The datatype tells the spooler how to treat the bytes written to this job.
                 di.pDataType = "XPS_PASS";
                 // Use access is enough to open a job on the printer.
-                PRINTER_DEFAULTS pd = new PRINTER_DEFAULTS{ pDatatype = (IntPtr)null, pDevMode = IntPtr.Zero, DesiredAccess = OpenPrinterAccessCodes.PRINTER_ACCESS_USE};
+                PRINTER_DEFAULTS pd = new PRINTER_DEFAULTS{ pDatatype = IntPtr.Zero, pDevMode = IntPtr.Zero, DesiredAccess = OpenPrinterAccessCodes.PRINTER_ACCESS_USE};
 
                 // Each stage runs only if the one before it succeeded, and each successful start
                 // is matched by its end call in reverse order, so the handle and job are released
@@ -764,7 +764,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                     Byte[] bytes = new Byte[fs.Length];
                     bool bSuccess = false;
                     // Unmanaged pointer.
-                    IntPtr pUnmanagedBytes = new IntPtr(0);
+                    IntPtr pUnmanagedBytes = IntPtr.Zero;
                     // FileStream has already thrown if the file does not exist or cannot be read.
                     int nLength = Convert.ToInt32(fs.Length);
                     // Read contents of the file into the array.
@@ -990,12 +990,10 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             {
                 case "SizeCombo":
                     IPrintSchemaOption opt = (IPrintSchemaOption)button1.SelectedItem;
-            	    String strprint;
-                    strprint = opt.ToString();
                     // The width and length controls are enabled only when the selected size's
                     // display name is exactly "USER SIZE" or "Custom media size"; every other size
                     // disables and greys them.
-                    if ((opt.DisplayName.ToString() == "USER SIZE") || (opt.DisplayName.ToString() == "Custom media size"))
+                    if ((opt.DisplayName == "USER SIZE") || (opt.DisplayName == "Custom media size"))
                     {
                        PaperWidthText.IsEnabled = true;
                        PaperWidthText.Foreground = blackBrush;
@@ -1081,11 +1079,11 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                     }
                     // Only the display name "USER SIZE" registers a spooler form here; any other
                     // size skips form handling.
-                    if ((featureHelpers[2].SelectedOption.DisplayName.ToString() == "USER SIZE"))
+                    if ((featureHelpers[2].SelectedOption.DisplayName == "USER SIZE"))
                     {
-                        IntPtr hPrinter = new IntPtr(0);
+                        IntPtr hPrinter = IntPtr.Zero;
                         RawPrinterHelper.PRINTER_DEFAULTS pds = new RawPrinterHelper.PRINTER_DEFAULTS();
-                        pds.pDatatype = (IntPtr)null;
+                        pds.pDatatype = IntPtr.Zero;
                         pds.pDevMode = IntPtr.Zero;
                         pds.DesiredAccess = RawPrinterHelper.OpenPrinterAccessCodes.PRINTER_ACCESS_USE;
                         // The handle is opened on the queue's own name, not on the window title
@@ -1506,8 +1504,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             // Matching on the text after the colon finds the parameter whatever namespace prefix
             // the ticket uses in its name attribute.
             string xpath0 = "//psf:ParameterInit[substring-after(@name,':')='";
-            string xpath3 = "PageMediaSizeMediaSizeWidth']";
-            string xpath1 = xpath0 + xpath3;
+            string xpath1 = xpath0 + "PageMediaSizeMediaSizeWidth']";
             {
                 // Hundredths of an inch become microns. Example: 400 gives inchtomm(400) = 1016,
                 // times 100 = 101600.
