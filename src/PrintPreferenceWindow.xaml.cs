@@ -443,37 +443,28 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
                     "p8000.png"
                 };
 
-                Image image1 = new Image();
                 // modelno - 1 selects the entry, so model 1 uses index 0.
                 var uriSource2 = new Uri("Images\\" + ImageNames[modelno - 1], UriKind.Relative);
                 BitmapImage bitmap1 = new BitmapImage();
                 bitmap1.BeginInit();
                 bitmap1.UriSource = uriSource2;
                 bitmap1.EndInit();
-                image1.Stretch = Stretch.Fill;
-                image1.Source = bitmap1;
                 // The per-model printer picture is shown in the control named logo.
                 logo.Source = bitmap1;
 
-                Image image2 = new Image();
                 var uriSource3 = new Uri("Images\\dorvefen logo.png", UriKind.Relative);
                 BitmapImage bitmap2 = new BitmapImage();
                 bitmap2.BeginInit();
                 bitmap2.UriSource = uriSource3;
                 bitmap2.EndInit();
-                image2.Stretch = Stretch.Fill;
-                image2.Source = bitmap2;
                 // The brand image is shown in the control named PrinterPic.
                 PrinterPic.Source = bitmap2;
 
-                Image image3 = new Image();
                 var uriSource4 = new Uri("Images\\btn1img.png", UriKind.Relative);
                 BitmapImage bitmap3 = new BitmapImage();
                 bitmap3.BeginInit();
                 bitmap3.UriSource = uriSource4;
                 bitmap3.EndInit();
-                image3.Stretch = Stretch.Fill;
-                image3.Source = bitmap3;
                 // The print button takes a relative path string rather than a bitmap.
                 PrintButton.IconImageUri = "Images\\" + Image2Names[modelno - 1];
             }
@@ -824,14 +815,11 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             AdvancedPane.Visibility = Visibility.Collapsed;
             Advanced2Pane.Visibility = Visibility.Collapsed;
 
-            Image image1 = new Image();
             var uriSource2 = new Uri("Images\\" + ImageNames[modelno - 1], UriKind.Relative);
             BitmapImage bitmap1 = new BitmapImage();
             bitmap1.BeginInit();
             bitmap1.UriSource = uriSource2;
             bitmap1.EndInit();
-            image1.Stretch = Stretch.Fill;
-            image1.Source = bitmap1;
             logo.Source = bitmap1;
         }
 
@@ -846,14 +834,11 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             AdvancedPane.Visibility = Visibility.Collapsed;
             Advanced2Pane.Visibility = Visibility.Collapsed;
 
-            Image image1 = new Image();
             var uriSource2 = new Uri("Images\\" + Image2Names[modelno - 1], UriKind.Relative);
             BitmapImage bitmap1 = new BitmapImage();
             bitmap1.BeginInit();
             bitmap1.UriSource = uriSource2;
             bitmap1.EndInit();
-            image1.Stretch = Stretch.Fill;
-            image1.Source = bitmap1;
             logo.Source = bitmap1;
         }
         /// <summary>
@@ -876,14 +861,11 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             AdvancedPane.Visibility = Visibility.Visible;
             Advanced2Pane.Visibility = Visibility.Collapsed;
 
-            Image image1 = new Image();
             var uriSource2 = new Uri("Images\\" + Image3Names[modelno - 1], UriKind.Relative);
             BitmapImage bitmap1 = new BitmapImage();
             bitmap1.BeginInit();
             bitmap1.UriSource = uriSource2;
             bitmap1.EndInit();
-            image1.Stretch = Stretch.Fill;
-            image1.Source = bitmap1;
             logo.Source = bitmap1;
         }
 
@@ -897,14 +879,11 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             AdvancedPane.Visibility = Visibility.Collapsed;
             Advanced2Pane.Visibility = Visibility.Visible;
 
-            Image image1 = new Image();
             var uriSource2 = new Uri("Images\\" + Image3Names[modelno - 1], UriKind.Relative);
             BitmapImage bitmap1 = new BitmapImage();
             bitmap1.BeginInit();
             bitmap1.UriSource = uriSource2;
             bitmap1.EndInit();
-            image1.Stretch = Stretch.Fill;
-            image1.Source = bitmap1;
             logo.Source = bitmap1;
         }
 
