@@ -940,8 +940,8 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
         }
         private void Checkbox_Click(object sender, RoutedEventArgs e)
         {
-            CheckBox button = (CheckBox)sender;
-            switch (button.Name)
+            CheckBox checkBox = (CheckBox)sender;
+            switch (checkBox.Name)
             {
                 case "Mirror":
                     break;
@@ -957,7 +957,7 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
         private void combo_selected(object sender, RoutedEventArgs e)
         {
 
-            ComboBox button1 = (ComboBox)sender;
+            ComboBox combo = (ComboBox)sender;
             SolidColorBrush greyBrush = new SolidColorBrush();
             // Opaque light grey marks the custom-size controls as inactive; black marks them
             // active.
@@ -965,10 +965,10 @@ namespace Dorvefen.Printing.LLCFEPrinterExtension
             SolidColorBrush blackBrush = new SolidColorBrush();
             blackBrush.Color = Color.FromArgb(255, 0, 0, 0);
 
-            switch (button1.Name)
+            switch (combo.Name)
             {
                 case "SizeCombo":
-                    IPrintSchemaOption opt = (IPrintSchemaOption)button1.SelectedItem;
+                    IPrintSchemaOption opt = (IPrintSchemaOption)combo.SelectedItem;
                     // The width and length controls are enabled only when the selected size's
                     // display name is exactly "USER SIZE" or "Custom media size"; every other size
                     // disables and greys them.
